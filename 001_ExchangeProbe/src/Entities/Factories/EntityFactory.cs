@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ExchangeProbe.Entities.Factories
+{
+    public abstract class EntityFactory<T> where T : Entity
+    {
+        public abstract List<T> Search();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace ExchangeProbe.Searchers
+{
+    internal interface ISearcher<T>
+    {
+        List<T> Search();
+    }
+}
