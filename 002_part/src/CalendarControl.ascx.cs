@@ -514,7 +514,7 @@ END:VCALENDAR";
     private void repeaterTimelineHeader_ItemDataBound(object sender, RepeaterItemEventArgs e)
     {
         TimelineItem item = e.Item.DataItem as TimelineItem;
-        if (Type == ViewType.Day)
+        if (Type == ViewType.Week)
         {
             if (item != null && item.Date == DateTime.Today)
             {
