@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
+using System.Net;
 using ExchangeProbe.Entities;
 using ExchangeProbe.Entities.Factories;
 using Xunit;
@@ -52,7 +53,9 @@ namespace ExchangeProbe.Tests
             Assert.Equal("Eva Novak", entries[0].Organizer);
             Assert.Equal(Utc(2, 22), entries[1].Interval.Beginning);
             Assert.Equal(Utc(3, 2), entries[1].Interval.End);
+            Assert.Equal(new[] { "Budget review", "Night deployment" }, m_Entries.Search(Utc(2, 10), Utc(2, 23)).Select(entry => entry.Subject));
             Assert.Empty(EntriesOf("nobody@example.local"));
+            Assert.Throws<WebException>(() => new CalendarEntryFactory(Settings<string>.GetValue("WebDAV_URL"), "/exchange").Search());
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 //----------------------------------------------------------------------
 // Stand-in for System.DirectoryServices off Windows, with only the members
 // that ExchangeProbe calls. The LDAP work is handed on to
-// Novell.Directory.Ldap, Mono's own LDAP client.
+// Novell.Directory.Ldap, Mono's own LDAP client. Its bind is a simple
+// bind whatever the authentication type, as slapd here has no Kerberos.
 //----------------------------------------------------------------------
 
 using System.Collections.Generic;
@@ -11,7 +12,7 @@ namespace System.DirectoryServices
 {
     public enum AuthenticationTypes
     {
-        None = 0
+        Secure = 1
     }
 
     public class DirectoryEntry
@@ -125,8 +126,11 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : List<SearchResult>
+    public class SearchResultCollection : List<SearchResult>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     public class SearchResult

@@ -32,7 +32,7 @@ namespace ExchangeProbe.Searchers
 
             if (userName != null)
             {
-                rootEntry.AuthenticationType = AuthenticationTypes.None;
+                rootEntry.AuthenticationType = AuthenticationTypes.Secure;
                 rootEntry.Username = domain + "\\" + userName;
                 rootEntry.Password = password;
             }
@@ -67,6 +67,7 @@ namespace ExchangeProbe.Searchers
                     entries.Add(entry);
                 }
             }
+            results.Dispose();
 
             return entries;
         }

@@ -156,11 +156,12 @@ namespace ExchangeProbe.Searchers
             }
             catch (WebException webEx)
             {
-                if( WebExceptionStatus.ProtocolError != webEx.Status &&
+                if( WebExceptionStatus.ProtocolError != webEx.Status ||
                     (null == webEx.Response || HttpStatusCode.NotFound != ((HttpWebResponse)webEx.Response).StatusCode) )
                 {
                     throw(webEx);
                 }
+                webEx.Response.Close();
             }
             finally
             {

@@ -90,10 +90,10 @@ namespace ExchangeProbe.Entities.Factories
 			string					begin, finish;
 
 			begin = (new StringBuilder().Append("'")).
-				 Append(beginning.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).
+				 Append(beginning.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).
 				 Append("'").ToString();
 			finish = (new StringBuilder().Append("'")).
-				 Append(end.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)).
+				 Append(end.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).
 				 Append("'").ToString();
 
             searcher.SearchQuery = "SELECT [schemas:httpmail:fromname], [schemas:calendar:location], [schemas:httpmail:subject], [schemas:calendar:dtstart], [schemas:calendar:dtend], [schemas:calendar:instancetype], [schemas:calendar:meetingstatus] " +
