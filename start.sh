@@ -10,9 +10,9 @@ for pid in $run/*.pid; do [ -f $pid ] && kill $(cat $pid) 2>/dev/null || true; d
 sleep 1
 rm -rf $run
 mkdir -p $run/tmp
-ln -s "$PWD/002_part/src" $run/www
+ln -s "$PWD/Web" $run/www
 
-dotnet build 001_ExchangeProbe/ExchangeProbe.csproj -nologo -v q
+dotnet build ExchangeProbe/ExchangeProbe.csproj -nologo -v q
 dotnet build stubs/Exchange/Exchange.csproj -nologo -v q
 
 sed "s|@DIR@|$run|" stubs/directory/slapd.conf > $run/slapd.conf

@@ -1,5 +1,5 @@
 <%@ Page Language="C#" %>
-<%@ Register TagPrefix="uc" TagName="CalendarControl" Src="~/CalendarControl.ascx" %>
+<%@ Register TagPrefix="uc" TagName="CalendarControl" Src="~/Controls/CalendarControl.ascx" %>
 <!DOCTYPE html>
 <html>
 <head runat="server">
