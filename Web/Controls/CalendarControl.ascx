@@ -32,7 +32,7 @@
                 <asp:Repeater ID="repeaterTimelineBody" runat="server">
                     <ItemTemplate>
                         <td class="cell">
-                            <asp:Image ID="imageBodyBackgroud" runat="server" ImageUrl="~/Images/BgDay.gif" Height="22" />
+                            <asp:Image ID="imageBodyBackground" runat="server" ImageUrl="~/Images/BgDay.gif" Height="22" />
                             <asp:Repeater ID="repeaterEvents" runat="server">
                                 <ItemTemplate><asp:Image ID="imageEvent" runat="server" CssClass="event" ImageUrl="~/Images/Event.gif" /></ItemTemplate>
                             </asp:Repeater>

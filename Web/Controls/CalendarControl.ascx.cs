@@ -54,8 +54,7 @@ public partial class Controls_CalendarControl : System.Web.UI.UserControl
                 switch (m_Type)
                 {
                     case ViewType.Week:
-                        int hour = Settings<int>.GetValue("DayStartHour");
-                        return m_Date.AddHours(hour);
+                        return m_Date.AddHours(Settings<int>.GetValue("DayStartHour"));
                     default:
                         return m_Date;
                 }
@@ -74,8 +73,7 @@ public partial class Controls_CalendarControl : System.Web.UI.UserControl
                     case ViewType.Day:
                         return m_Date.AddHours(1.0);
                     case ViewType.Week:
-                        int hour = Settings<int>.GetValue("DayEndHour");
-                        return m_Date.AddHours(hour);
+                        return m_Date.AddHours(Settings<int>.GetValue("DayEndHour"));
                     default:
                         return m_Date;
                 }
@@ -156,7 +154,7 @@ public partial class Controls_CalendarControl : System.Web.UI.UserControl
     protected List<TimelineItem> m_TimeLine;
     protected bool m_Validated = false;
 
-    #region Helper methodss
+    #region Helper methods
 
     /// <summary>
     /// Returns how many days dayOfWeek lies after startDayOfWeek, from 0 to 6. With Monday as the
@@ -195,12 +193,12 @@ public partial class Controls_CalendarControl : System.Web.UI.UserControl
         switch (Type)
         {
             default:
-                end = start.AddDays(1.0);
+                end = start.AddDays(DaysInterval);
                 break;
             case ViewType.Week:
                 {
                     start = GetWeekBeginning(start);
-                    end = start.AddDays(7);
+                    end = start.AddDays(DaysInterval);
                     break;
                 }
         }
@@ -298,7 +296,7 @@ public partial class Controls_CalendarControl : System.Web.UI.UserControl
     /// Reads the resources and their entries for [startDate, endDate) and binds them. Each resource
     /// row then binds its own copy of m_TimeLine, so FillTimeline must run first.
     /// </summary>
-    private void FillCalednar(DateTime startDate, DateTime endDate)
+    private void FillCalendar(DateTime startDate, DateTime endDate)
     {
         CalendarEntryFactory calendarEntryFactory = new CalendarEntryFactory(
             Settings<string>.GetValue("WebDAV_URL"),
@@ -358,12 +356,12 @@ public partial class Controls_CalendarControl : System.Web.UI.UserControl
         if (imgButton != null)
         {
             DateTime eventDate = DateTime.Parse(imgButton.Attributes["hour"]);
-            int pixelsPerMinute = 2;
+            int halfHoursPerCell = 2;
 
             // A day cell covers 60 minutes, so X * 2 / width falls in [0, 2) and selects the first
             // or second half hour. For example, width 60 and X = 40 give 80 / 60 = 1, which adds
             // 30 minutes.
-            double mouseAbscissa = 1.0 * (e.X * pixelsPerMinute);
+            double mouseAbscissa = e.X * halfHoursPerCell;
             int intervalsCount = (int)Math.Floor(mouseAbscissa / imgButton.Width.Value);
             eventDate = eventDate.AddMinutes(intervalsCount * 30);
 
@@ -418,7 +416,7 @@ END:VCALENDAR";
         // Attached before FillTimeline binds the header, so today's header can be bolded.
         repeaterTimelineHeader.ItemDataBound += new RepeaterItemEventHandler(repeaterTimelineHeader_ItemDataBound);
         FillTimeline();
-        FillCalednar(interval.Beginning, interval.End);
+        FillCalendar(interval.Beginning, interval.End);
 
         base.OnPreRender(e);
     }
@@ -449,13 +447,13 @@ END:VCALENDAR";
     /// </summary>
     private void dateValidator_ServerValidate(object source, ServerValidateEventArgs args)
     {
-        DateTime temp;
-        args.IsValid = DateTime.TryParse(args.Value, out temp);
+        DateTime date;
+        args.IsValid = DateTime.TryParse(args.Value, out date);
         m_Validated = true;
 
         if (args.IsValid)
         {
-            SelectedDate = temp;
+            SelectedDate = date;
         }
         else
         {
@@ -558,20 +556,20 @@ END:VCALENDAR";
             btnReserve.Visible = false;
         }
 
-        DateTime now1 = DateTime.Now;
+        DateTime currentTime = DateTime.Now;
         Image actualTime = e.Item.FindControl("imageActualTime") as Image;
         // Both bounds are inclusive, so at an exact hour boundary the marker can show in two
         // adjacent cells.
-        actualTime.Visible = now1 >= time.Beginning && now1 <= time.End;
+        actualTime.Visible = currentTime >= time.Beginning && currentTime <= time.End;
 
-        Image imageBodyBackgroud = e.Item.FindControl("imageBodyBackgroud") as Image;
-        imageBodyBackgroud.Width = CellWidth;
+        Image imageBodyBackground = e.Item.FindControl("imageBodyBackground") as Image;
+        imageBodyBackground.Width = CellWidth;
         switch (Type)
         {
             case ViewType.Day:
                 {
-                    if (now1.Date == time.Beginning.Date)
-                        imageBodyBackgroud.ImageUrl = "~/Images/BgActiveDay.gif";
+                    if (currentTime.Date == time.Beginning.Date)
+                        imageBodyBackground.ImageUrl = "~/Images/BgActiveDay.gif";
                     break;
                 }
         }
@@ -582,9 +580,9 @@ END:VCALENDAR";
             // 10:00–11:00 cell with width 60, the marker is placed 20px in.
             TimeSpan span = time.Interval.Span;
             int pixelPosition = (int)Math.Floor(
-                now1.Subtract(time.Beginning).TotalMinutes * CellWidth / span.TotalMinutes
+                currentTime.Subtract(time.Beginning).TotalMinutes * CellWidth / span.TotalMinutes
                 );
-            actualTime.AlternateText = now1.ToString("f");
+            actualTime.AlternateText = currentTime.ToString("f");
             CssStyleCollection attrib = actualTime.Style;
             attrib.Add("margin-left", pixelPosition.ToString() + "px");
         }
@@ -606,11 +604,11 @@ END:VCALENDAR";
         // cells.
         TimeInterval aligned = entry.GetAlignedInterval(timeItem.Interval);
 
-        int rightMargin, width;
+        int leftMargin, width;
 
         // Uses the same minute-to-pixel scale as the current-time marker. For example, an entry
         // starting at 10:15 in a 60-minute cell of width 60 starts 15px in.
-        rightMargin = (int)Math.Floor(aligned.Beginning.Subtract(timeItem.Beginning).TotalMinutes * CellWidth / span.TotalMinutes);
+        leftMargin = (int)Math.Floor(aligned.Beginning.Subtract(timeItem.Beginning).TotalMinutes * CellWidth / span.TotalMinutes);
         width = (int)Math.Floor(aligned.End.Subtract(aligned.Beginning).TotalMinutes * CellWidth / span.TotalMinutes);
 
         Image imageEvent = e.Item.FindControl("imageEvent") as Image;
@@ -621,7 +619,7 @@ END:VCALENDAR";
         {
             if (aligned.Beginning > timeItem.Beginning)
             {
-                rightMargin += 1;
+                leftMargin += 1;
                 width -= 1;
             }
             width -= 1;
@@ -642,7 +640,7 @@ END:VCALENDAR";
 
         imageEvent.Style["border-bottom"] = "solid 1px #000000";
         imageEvent.Style["border-top"] = "solid 1px #000000";
-        imageEvent.Style["margin-left"] = rightMargin.ToString() + "px";
+        imageEvent.Style["margin-left"] = leftMargin.ToString() + "px";
         imageEvent.Style["width"] = width.ToString() + "px";
         // Entries that span midnight show their date as well as their time.
         string format = ((entry.Interval.Beginning).Date != (entry.Interval.End).Date) ? "g" : "t";
