@@ -16,7 +16,7 @@ namespace ExchangeProbe
 
             try
             {
-                return (T)Convert.ChangeType(ConfigurationManager.AppSettings[key], typeof(T));
+                return (T)Convert.ChangeType(value, typeof(T));
             }
             catch (Exception ex)
             {

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 namespace ExchangeProbe.Searchers
 {
     //----------------------------------------------------------------------
-    // Class: WebDavSearcher - .NET WebRequest used to send SEARCH requests
+    // Class: WebDAVSearcher - .NET WebRequest used to send SEARCH requests
     // to Exchange Server
     //----------------------------------------------------------------------
 
@@ -72,7 +72,7 @@ namespace ExchangeProbe.Searchers
         }
 
         //----------------------------------------------------------------------
-        // Method: Search (also calls WebDavSearcher.GetDocument)
+        // Method: Search (also calls WebDAVSearcher.GetDocument)
         //----------------------------------------------------------------------
 
         public List<XmlNode> Search()
@@ -120,7 +120,7 @@ namespace ExchangeProbe.Searchers
 
             bytes = Encoding.UTF8.GetBytes(query);
 
-            http = (System.Net.HttpWebRequest)HttpWebRequest.Create(FullPath);
+            http = (HttpWebRequest)WebRequest.Create(FullPath);
 
             userName = Settings<string>.GetValue("UserName", true);
             password = Settings<string>.GetValue("Password", true);

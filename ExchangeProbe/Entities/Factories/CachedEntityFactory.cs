@@ -6,7 +6,7 @@ namespace ExchangeProbe.Entities.Factories
 
         protected EntityCache<TKey, T> Cache
         {
-            get { return CachedEntityFactory<TKey, T>.m_Cache; }
+            get { return m_Cache; }
         }
 
         protected void AddInstanceToCache(T entity)

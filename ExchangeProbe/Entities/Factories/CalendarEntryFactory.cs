@@ -19,10 +19,10 @@ namespace ExchangeProbe.Entities.Factories
 
         // Constructors
 
-        public CalendarEntryFactory(string exchangeServerURI, string exhcangeSearchPath)
+        public CalendarEntryFactory(string exchangeServerURI, string exchangeSearchPath)
         {
             m_ExchangeServerURI = exchangeServerURI;
-            m_ExchangeSearchPath = exhcangeSearchPath;
+            m_ExchangeSearchPath = exchangeSearchPath;
         }
 
 
